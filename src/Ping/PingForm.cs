@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using System.Threading;
 using OpenNETCF.Net.NetworkInformation;
-using Microsoft.WindowsCE.Forms;
 using OpenNETCF.Net;
 using zaTelnet;
 

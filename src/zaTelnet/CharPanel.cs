@@ -1,0 +1,133 @@
+using System;
+using System.Drawing;
+
+namespace zaTelnet
+{
+	/// <summary>
+	/// One cell of the screen grid.
+	/// </summary>
+	public struct CharCell
+	{
+		public char chr;
+		public Color clrFg;
+		public Color clrBg;
+	}
+
+	/// <summary>
+	/// The screen grid: iSizeX columns by iSizeY rows of cells, the cursor, the scroll region and
+	/// the dirty flags that tell Terminal.Redraw which rows to repaint.
+	/// </summary>
+	public class CharPanel
+	{
+		public static int iSizeX = 80;
+		public static int iSizeY = 25;
+		// DEC special graphics for 'j'..'x'.
+		const string sLineDraw = "┘┐┌└┼⎺⎻─⎼⎽├┤┴┬│";
+
+		public CharCell[,] Matrix;
+		public int iCursorX;
+		public int iCursorY;
+		public int iRegionTop;
+		public int iRegionBottom;
+		public bool isDirty;
+		public bool[] isDirtyLine;
+		public bool isG1;
+		Color clrFg;
+		Color clrBg;
+
+		public CharPanel(Color fg, Color bg)
+		{
+			clrFg = fg;
+			clrBg = bg;
+			Matrix = new CharCell[iSizeX, iSizeY];
+			isDirtyLine = new bool[iSizeY];
+			iRegionBottom = iSizeY-1;
+			for(int y=0; y<iSizeY; y++)
+				for(int x=0; x<iSizeX; x++)
+					ClearChar(x, y);
+			isDirty = true;
+		}
+
+		public void ClearChar(int x, int y)
+		{
+			Matrix[x, y].chr = ' ';
+			Matrix[x, y].clrFg = clrFg;
+			Matrix[x, y].clrBg = clrBg;
+			isDirtyLine[y] = true;
+		}
+
+		public void AddChar(byte ch, Color fg, Color bg)
+		{
+			char c = (char)ch;
+			if(isG1 && c >= 'j' && c <= 'x')
+				c = sLineDraw[c - 'j'];
+			Matrix[iCursorX, iCursorY].chr = c;
+			Matrix[iCursorX, iCursorY].clrFg = fg;
+			Matrix[iCursorX, iCursorY].clrBg = bg;
+			isDirtyLine[iCursorY] = true;
+			if(++iCursorX >= iSizeX)
+			{
+				iCursorX = 0;
+				LF();
+			}
+		}
+
+		public void LF()
+		{
+			if(iCursorY == iRegionBottom)
+				SetCurPos(iCursorX, iCursorY+1);
+			else if(iCursorY < iSizeY-1)
+			{
+				isDirtyLine[iCursorY++] = true;
+				isDirtyLine[iCursorY] = true;
+			}
+		}
+
+		/// <summary>
+		/// One row past the bottom of the region scrolls it up, one row above its top scrolls it down.
+		/// </summary>
+		public void SetCurPos(int x, int y)
+		{
+			isDirtyLine[iCursorY] = true;
+			if(y == iRegionBottom+1)
+			{
+				Scroll(iRegionTop, iRegionBottom);
+				y = iRegionBottom;
+			}
+			else if(y == iRegionTop-1)
+			{
+				Scroll(iRegionBottom, iRegionTop);
+				y = iRegionTop;
+			}
+			iCursorX = Math.Max(0, Math.Min(x, iSizeX-1));
+			iCursorY = Math.Max(0, Math.Min(y, iSizeY-1));
+			isDirtyLine[iCursorY] = true;
+		}
+
+		// Moves the rows from 'from' toward 'to' by one and blanks row 'to'.
+		void Scroll(int to, int from)
+		{
+			int step = from > to ? 1 : -1;
+			for(int y=to; y!=from; y+=step)
+				for(int x=0; x<iSizeX; x++)
+					Matrix[x, y] = Matrix[x, y+step];
+			for(int x=0; x<iSizeX; x++)
+				ClearChar(x, from);
+			isDirty = true;
+		}
+
+		public void ProcessBS()
+		{
+			if(iCursorX > 0)
+				iCursorX--;
+			isDirtyLine[iCursorY] = true;
+		}
+
+		public void ClearDirty()
+		{
+			isDirty = false;
+			for(int y=0; y<iSizeY; y++)
+				isDirtyLine[y] = false;
+		}
+	}
+}
