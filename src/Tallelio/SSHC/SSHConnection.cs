@@ -1,5 +1,6 @@
 using System;
 using System.Net.Sockets;
+using System.Text;
 
 namespace Tallelio.SSHC
 {
@@ -71,13 +72,60 @@ namespace Tallelio.SSHC
 	{
 		public SSHConnectionParameter _param;
 		protected Socket _socket;
+		protected NetworkStream _stream;
 		protected ISSHConnectionEventReceiver _eventReceiver;
 		protected SSHConnectionInfo _info = new SSHConnectionInfo();
 		protected bool _closed;
 
+		/// <summary>
+		/// Talks the protocol of param over the connected socket and returns once logged in, or
+		/// throws SSHException with the reason.
+		/// </summary>
 		public static SSHConnection Connect(SSHConnectionParameter param, ISSHConnectionEventReceiver receiver, Socket s)
 		{
-			throw new SSHException("SSH is not supported yet");
+			SSHConnection c = new Tallelio.SSHCV2.SSH2Connection();
+			c._param = param;
+			c._eventReceiver = receiver;
+			c._socket = s;
+			c._stream = new NetworkStream(s);
+			c.Open();
+			return c;
+		}
+
+		protected abstract void Open();
+
+		/// <summary>
+		/// Reads the server's version line, skipping the lines before it, and sends ours.
+		/// </summary>
+		protected string ExchangeVersion(string version)
+		{
+			string line;
+			do
+			{
+				StringBuilder sb = new StringBuilder();
+				int b;
+				while((b = _stream.ReadByte()) != '\n')
+				{
+					if(b < 0)
+						throw new SSHException("Server closed the connection");
+					if(b != '\r')
+						sb.Append((char)b);
+				}
+				line = sb.ToString();
+			} while(!line.StartsWith("SSH-"));
+			_info.ServerVersionString = line;
+			byte[] v = Encoding.ASCII.GetBytes(version + "\r\n");
+			_stream.Write(v, 0, v.Length);
+			return line;
+		}
+
+		protected byte[] Read(int n)
+		{
+			byte[] b = new byte[n];
+			for(int i=0, r; i<n; i+=r)
+				if((r = _stream.Read(b, i, n-i)) <= 0)
+					throw new SSHException("Server closed the connection");
+			return b;
 		}
 
 		public abstract SSHChannel OpenShell(ISSHChannelEventReceiver receiver);

@@ -1,0 +1,95 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Tallelio.SSHC;
+using Xunit;
+using zaTelnet;
+
+namespace zaTelnet.Tests
+{
+	/// <summary>
+	/// Logs in to Debian's sshd, started on 127.0.0.1 with its own config and host key, as a test
+	/// user that it creates when missing.
+	/// </summary>
+	public class SshTests : IDisposable
+	{
+		const string User = "zatelnet", Password = "zaTelnet-pw1";
+		string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+		Process sshd;
+		MainForm f = new MainForm();
+		int port;
+
+		static void Run(string cmd, string args)
+		{
+			Process.Start(new ProcessStartInfo(cmd, args) { UseShellExecute = false }).WaitForExit();
+		}
+
+		void Start(string keyType, string algorithm)
+		{
+			Run("sh", "-c \"id " + User + " || (useradd -m -s /bin/sh " + User + " && echo " + User + ":" + Password + " | chpasswd)\"");
+			Directory.CreateDirectory(dir);
+			Directory.CreateDirectory("/run/sshd");
+			Run("ssh-keygen", "-q -t " + keyType + " -N \"\" -f " + dir + "/key");
+			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			File.WriteAllText(dir + "/config", "Port " + port + "\nListenAddress 127.0.0.1\nHostKey " + dir + "/key\nPidFile " + dir + "/pid\n" +
+				"HostKeyAlgorithms " + algorithm + "\nKexAlgorithms diffie-hellman-group14-sha256\nCiphers aes128-ctr\nMACs hmac-sha1\nPasswordAuthentication yes\nUsePAM no\n");
+			sshd = Process.Start(new ProcessStartInfo("/usr/sbin/sshd", "-D -e -f " + dir + "/config") { UseShellExecute = false });
+			Ui.Pump(() =>
+			{
+				try { new TcpClient("127.0.0.1", port).Close(); return true; }
+				catch (SocketException) { return false; }
+			});
+		}
+
+		[Theory]
+		[InlineData("dsa", "ssh-dss")]
+		[InlineData("rsa", "ssh-rsa")]
+		public void LogsInAndRunsACommand(string keyType, string algorithm)
+		{
+			Start(keyType, algorithm);
+			f.tbHost.Text = "127.0.0.1";
+			f.nudPort.Value = port;
+			f.cbProtocol.SelectedIndex = 2;
+			f.tbUser.Text = User;
+			f.tbPassword.Text = Password;
+			Ui.Call(f, "menuItem1_Click", null, EventArgs.Empty);
+			VT100 vt = f.vt;
+			Assert.NotNull(vt.reader._pf);
+			vt.SocketSend(System.Text.Encoding.ASCII.GetBytes("echo zaword$((6*7))\r"));
+			Ui.Pump(() =>
+			{
+				for (int y = 0; y < CharPanel.iSizeY; y++)
+					if (Ui.Row(vt.TerminalControl.charPanel, y).Contains("zaword42")) return true;
+				return false;
+			});
+			vt.SocketSend(System.Text.Encoding.ASCII.GetBytes("exit\r"));
+			Ui.Pump(() => !vt.Visible);
+			Assert.True(vt.reader._conn.IsClosed);
+		}
+
+		[Fact]
+		public void WrongPasswordIsRefused()
+		{
+			Start("rsa", "ssh-rsa");
+			Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			s.Connect(IPAddress.Loopback, port);
+			SSHConnectionParameter param = new SSHConnectionParameter();
+			param.UserName = User;
+			param.Password = "wrong";
+			SSHException e = Assert.Throws<SSHException>(() => SSHConnection.Connect(param, new Reader(new VT100()), s));
+			Assert.Contains("Authentication failed", e.Message);
+		}
+
+		public void Dispose()
+		{
+			if (f.vt != null) f.vt.Disconnect();
+			if (sshd != null) sshd.Kill();
+			f.Dispose();
+		}
+	}
+}
