@@ -11,7 +11,7 @@ namespace zaTelnet.Tests
 {
 	/// <summary>
 	/// Logs in to Debian's sshd, started on 127.0.0.1 with its own config and host key, as a test
-	/// user that it creates when missing.
+	/// user that it creates when missing; and to the SSH1 server of stubs/.
 	/// </summary>
 	public class SshTests : IDisposable
 	{
@@ -26,16 +26,22 @@ namespace zaTelnet.Tests
 			Process.Start(new ProcessStartInfo(cmd, args) { UseShellExecute = false }).WaitForExit();
 		}
 
+		static int FreePort()
+		{
+			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			int port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			return port;
+		}
+
 		void Start(string keyType, string algorithm)
 		{
 			Run("sh", "-c \"id " + User + " || (useradd -m -s /bin/sh " + User + " && echo " + User + ":" + Password + " | chpasswd)\"");
 			Directory.CreateDirectory(dir);
 			Directory.CreateDirectory("/run/sshd");
 			Run("ssh-keygen", "-q -t " + keyType + " -N \"\" -f " + dir + "/key");
-			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
+			port = FreePort();
 			File.WriteAllText(dir + "/config", "Port " + port + "\nListenAddress 127.0.0.1\nHostKey " + dir + "/key\nPidFile " + dir + "/pid\n" +
 				"HostKeyAlgorithms " + algorithm + "\nKexAlgorithms diffie-hellman-group14-sha256\nCiphers aes128-ctr\nMACs hmac-sha1\nPasswordAuthentication yes\nUsePAM no\n");
 			sshd = Process.Start(new ProcessStartInfo("/usr/sbin/sshd", "-D -e -f " + dir + "/config") { UseShellExecute = false });
@@ -46,15 +52,21 @@ namespace zaTelnet.Tests
 			});
 		}
 
-		[Theory]
-		[InlineData("dsa", "ssh-dss")]
-		[InlineData("rsa", "ssh-rsa")]
-		public void LogsInAndRunsACommand(string keyType, string algorithm)
+		void StartSsh1()
 		{
-			Start(keyType, algorithm);
+			port = FreePort();
+			sshd = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SSH1Server.exe") + "\" " + port + " " + User + " " + Password) { UseShellExecute = false, RedirectStandardOutput = true });
+			sshd.StandardOutput.ReadLine();
+		}
+
+		/// <summary>
+		/// Logs in from the main form, runs an echo, finds its output on the grid, and exits.
+		/// </summary>
+		void LoginAndRunCommand(int protocol)
+		{
 			f.tbHost.Text = "127.0.0.1";
 			f.nudPort.Value = port;
-			f.cbProtocol.SelectedIndex = 2;
+			f.cbProtocol.SelectedIndex = protocol;
 			f.tbUser.Text = User;
 			f.tbPassword.Text = Password;
 			Ui.Call(f, "menuItem1_Click", null, EventArgs.Empty);
@@ -72,17 +84,40 @@ namespace zaTelnet.Tests
 			Assert.True(vt.reader._conn.IsClosed);
 		}
 
-		[Fact]
-		public void WrongPasswordIsRefused()
+		void WrongPasswordIsRefused(SSHProtocol protocol)
 		{
-			Start("rsa", "ssh-rsa");
 			Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			s.Connect(IPAddress.Loopback, port);
 			SSHConnectionParameter param = new SSHConnectionParameter();
+			param.Protocol = protocol;
 			param.UserName = User;
 			param.Password = "wrong";
 			SSHException e = Assert.Throws<SSHException>(() => SSHConnection.Connect(param, new Reader(new VT100()), s));
 			Assert.Contains("Authentication failed", e.Message);
+		}
+
+		[Theory]
+		[InlineData("dsa", "ssh-dss")]
+		[InlineData("rsa", "ssh-rsa")]
+		public void Ssh2LogsInAndRunsACommand(string keyType, string algorithm)
+		{
+			Start(keyType, algorithm);
+			LoginAndRunCommand(2);
+		}
+
+		[Fact]
+		public void Ssh2WrongPasswordIsRefused()
+		{
+			Start("rsa", "ssh-rsa");
+			WrongPasswordIsRefused(SSHProtocol.SSH2);
+		}
+
+		[Fact]
+		public void Ssh1LogsInAndRunsACommand()
+		{
+			StartSsh1();
+			LoginAndRunCommand(1);
+			WrongPasswordIsRefused(SSHProtocol.SSH1);
 		}
 
 		public void Dispose()

@@ -83,7 +83,11 @@ namespace Tallelio.SSHC
 		/// </summary>
 		public static SSHConnection Connect(SSHConnectionParameter param, ISSHConnectionEventReceiver receiver, Socket s)
 		{
-			SSHConnection c = new Tallelio.SSHCV2.SSH2Connection();
+			SSHConnection c;
+			if(param.Protocol == SSHProtocol.SSH1)
+				c = new Tallelio.SSHCV1.SSH1Connection();
+			else
+				c = new Tallelio.SSHCV2.SSH2Connection();
 			c._param = param;
 			c._eventReceiver = receiver;
 			c._socket = s;

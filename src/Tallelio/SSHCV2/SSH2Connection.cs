@@ -69,12 +69,17 @@ namespace Tallelio.SSHCV2
 			return _data[_offset-4] << 24 | _data[_offset-3] << 16 | _data[_offset-2] << 8 | _data[_offset-1];
 		}
 
+		public byte[] Read(int length)
+		{
+			byte[] b = new byte[length];
+			Array.Copy(_data, _offset, b, 0, length);
+			_offset += length;
+			return b;
+		}
+
 		public byte[] ReadString()
 		{
-			byte[] b = new byte[ReadInt32()];
-			Array.Copy(_data, _offset, b, 0, b.Length);
-			_offset += b.Length;
-			return b;
+			return Read(ReadInt32());
 		}
 
 		public string ReadText()
