@@ -216,24 +216,31 @@ class SSH1Server
         si.RedirectStandardInput = si.RedirectStandardOutput = si.RedirectStandardError = true;
         shell = Process.Start(si);
         Thread o = Pipe(shell.StandardOutput.BaseStream, 17), e = Pipe(shell.StandardError.BaseStream, 18);
-        new Thread(() =>
+        Background(() =>
         {
             o.Join();
             e.Join();
             shell.WaitForExit();
             Send(20, U32((uint)shell.ExitCode));                                    // EXITSTATUS
-        }) { IsBackground = true }.Start();
+        });
     }
 
     Thread Pipe(Stream s, byte type)
     {
-        Thread t = new Thread(() =>
+        return Background(() =>
         {
             byte[] b = new byte[4096];
             int n;
             while ((n = s.Read(b, 0, b.Length)) > 0)
                 Send(type, Str(Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(b, 0, n).Replace("\n", "\r\n"))));
-        }) { IsBackground = true };
+        });
+    }
+
+    // A thread whose sends end quietly once the client has gone.
+    static Thread Background(ThreadStart body)
+    {
+        Thread t = new Thread(() => { try { body(); } catch (IOException) { } catch (ObjectDisposedException) { } });
+        t.IsBackground = true;
         t.Start();
         return t;
     }
