@@ -35,7 +35,7 @@ namespace zaTelnet.Tests
 			return port;
 		}
 
-		void Start(string keyType, string algorithm)
+		void Start(string keyType, string algorithm, string kex = "diffie-hellman-group14-sha256")
 		{
 			Run("sh", "-c \"id " + User + " || (useradd -m -s /bin/sh " + User + " && echo " + User + ":" + Password + " | chpasswd)\"");
 			Directory.CreateDirectory(dir);
@@ -43,7 +43,7 @@ namespace zaTelnet.Tests
 			Run("ssh-keygen", "-q -t " + keyType + " -N \"\" -f " + dir + "/key");
 			port = FreePort();
 			File.WriteAllText(dir + "/config", "Port " + port + "\nListenAddress 127.0.0.1\nHostKey " + dir + "/key\nPidFile " + dir + "/pid\n" +
-				"HostKeyAlgorithms " + algorithm + "\nKexAlgorithms diffie-hellman-group14-sha256\nCiphers aes128-ctr\nMACs hmac-sha1\nPasswordAuthentication yes\nUsePAM no\n");
+				"HostKeyAlgorithms " + algorithm + "\nKexAlgorithms " + kex + "\nCiphers aes128-ctr\nMACs hmac-sha1\nPasswordAuthentication yes\nUsePAM no\n");
 			sshd = Process.Start(new ProcessStartInfo("/usr/sbin/sshd", "-D -e -f " + dir + "/config") { UseShellExecute = false });
 			Ui.Pump(() =>
 			{
@@ -72,11 +72,18 @@ namespace zaTelnet.Tests
 			Ui.Call(f, "menuItem1_Click", null, EventArgs.Empty);
 			VT100 vt = f.vt;
 			Assert.NotNull(vt.reader._pf);
-			vt.SocketSend(System.Text.Encoding.ASCII.GetBytes("echo zaword$((6*7))\r"));
+			string command = "echo zaword$((6*7))\r", expected = "zaword42";
+			if (protocol == 2)
+			{
+				vt.TerminalControl.FontSize = 12;
+				command = "stty size\r";
+				expected = CharPanel.iSizeY + " " + CharPanel.iSizeX;
+			}
+			vt.SocketSend(System.Text.Encoding.ASCII.GetBytes(command));
 			Ui.Pump(() =>
 			{
 				for (int y = 0; y < CharPanel.iSizeY; y++)
-					if (Ui.Row(vt.TerminalControl.charPanel, y).Contains("zaword42")) return true;
+					if (Ui.Row(vt.TerminalControl.charPanel, y).EndsWith(expected)) return true;
 				return false;
 			});
 			vt.SocketSend(System.Text.Encoding.ASCII.GetBytes("exit\r"));
@@ -84,16 +91,16 @@ namespace zaTelnet.Tests
 			Assert.True(vt.reader._conn.IsClosed);
 		}
 
-		void WrongPasswordIsRefused(SSHProtocol protocol)
+		void ConnectFails(SSHProtocol protocol, string password, string reason)
 		{
 			Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			s.Connect(IPAddress.Loopback, port);
 			SSHConnectionParameter param = new SSHConnectionParameter();
 			param.Protocol = protocol;
 			param.UserName = User;
-			param.Password = "wrong";
+			param.Password = password;
 			SSHException e = Assert.Throws<SSHException>(() => SSHConnection.Connect(param, new Reader(new VT100()), s));
-			Assert.Contains("Authentication failed", e.Message);
+			Assert.Contains(reason, e.Message);
 		}
 
 		[Theory]
@@ -105,11 +112,13 @@ namespace zaTelnet.Tests
 			LoginAndRunCommand(2);
 		}
 
-		[Fact]
-		public void Ssh2WrongPasswordIsRefused()
+		[Theory]
+		[InlineData("diffie-hellman-group14-sha256", "wrong", "Authentication failed")]
+		[InlineData("curve25519-sha256", Password, "No common algorithm")]
+		public void Ssh2Refusals(string kex, string password, string reason)
 		{
-			Start("rsa", "ssh-rsa");
-			WrongPasswordIsRefused(SSHProtocol.SSH2);
+			Start("rsa", "ssh-rsa", kex);
+			ConnectFails(SSHProtocol.SSH2, password, reason);
 		}
 
 		[Fact]
@@ -117,7 +126,7 @@ namespace zaTelnet.Tests
 		{
 			StartSsh1();
 			LoginAndRunCommand(1);
-			WrongPasswordIsRefused(SSHProtocol.SSH1);
+			ConnectFails(SSHProtocol.SSH1, "wrong", "Authentication failed");
 		}
 
 		public void Dispose()
