@@ -1,6 +1,8 @@
 using System;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 
 namespace Tallelio.SSHC
 {
@@ -123,6 +125,46 @@ namespace Tallelio.SSHC
 			return line;
 		}
 
+		protected abstract byte[] ReadPacket();
+
+		protected abstract void Dispatch(byte[] p);
+
+		/// <summary>
+		/// Reads packets until one of the types comes; those that come before it are dispatched.
+		/// </summary>
+		protected byte[] Wait(params byte[] types)
+		{
+			while(true)
+			{
+				byte[] p = ReadPacket();
+				if(Array.IndexOf(types, p[0]) >= 0)
+					return p;
+				Dispatch(p);
+			}
+		}
+
+		/// <summary>
+		/// From the shell on, a thread of its own reads the packets until the connection ends.
+		/// </summary>
+		protected void StartReading()
+		{
+			Thread t = new Thread(new ThreadStart(Run));
+			t.IsBackground = true;
+			t.Start();
+		}
+
+		void Run()
+		{
+			try
+			{
+				Wait();
+			}
+			catch
+			{
+			}
+			Close();
+		}
+
 		protected byte[] Read(int n)
 		{
 			byte[] b = new byte[n];
@@ -179,5 +221,24 @@ namespace Tallelio.SSHC
 	/// </summary>
 	public class SSHUtil
 	{
+		internal static byte[] Unsigned(byte[] b)
+		{
+			int i = 0;
+			while(i < b.Length - 1 && b[i] == 0)
+				i++;
+			byte[] r = new byte[b.Length - i];
+			Array.Copy(b, i, r, 0, r.Length);
+			return r;
+		}
+
+		internal static RSACryptoServiceProvider RSAKey(byte[] exponent, byte[] modulus)
+		{
+			RSAParameters p = new RSAParameters();
+			p.Exponent = Unsigned(exponent);
+			p.Modulus = Unsigned(modulus);
+			RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
+			rsa.ImportParameters(p);
+			return rsa;
+		}
 	}
 }

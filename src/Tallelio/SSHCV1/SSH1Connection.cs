@@ -1,6 +1,5 @@
 using System;
 using System.Security.Cryptography;
-using System.Threading;
 using Tallelio.SSHC;
 using Tallelio.SSHCV2;
 
@@ -89,30 +88,10 @@ namespace Tallelio.SSHCV1
 			return crc;
 		}
 
-		static byte[] Unsigned(byte[] b)
-		{
-			int i = 0;
-			while(i < b.Length - 1 && b[i] == 0)
-				i++;
-			byte[] r = new byte[b.Length - i];
-			Array.Copy(b, i, r, 0, r.Length);
-			return r;
-		}
-
 		static byte[] ReadMPInt(SSH2DataReader r)
 		{
 			byte[] bits = r.Read(2);
 			return r.Read(((bits[0] << 8 | bits[1]) + 7) / 8);
-		}
-
-		static RSACryptoServiceProvider RSAKey(byte[] exponent, byte[] modulus)
-		{
-			RSAParameters p = new RSAParameters();
-			p.Exponent = Unsigned(exponent);
-			p.Modulus = Unsigned(modulus);
-			RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
-			rsa.ImportParameters(p);
-			return rsa;
 		}
 
 		protected override void Open()
@@ -142,13 +121,13 @@ namespace Tallelio.SSHCV1
 			byte[] key = (byte[])sessionKey.Clone();
 			for(int i=0; i<16; i++)
 				key[i] ^= id[i];
-			RSACryptoServiceProvider small = RSAKey(serverE, serverN), large = RSAKey(hostE, hostN);
+			RSACryptoServiceProvider small = SSHUtil.RSAKey(serverE, serverN), large = SSHUtil.RSAKey(hostE, hostN);
 			if(serverN.Length > hostN.Length)
 			{
 				large = small;
-				small = RSAKey(hostE, hostN);
+				small = SSHUtil.RSAKey(hostE, hostN);
 			}
-			key = Unsigned(large.Encrypt(Unsigned(small.Encrypt(Unsigned(key), false)), false));
+			key = SSHUtil.Unsigned(large.Encrypt(SSHUtil.Unsigned(small.Encrypt(SSHUtil.Unsigned(key), false)), false));
 
 			SSH2DataWriter w = new SSH2DataWriter();
 			w.WriteByte(3);
@@ -200,7 +179,7 @@ namespace Tallelio.SSHCV1
 			}
 		}
 
-		byte[] ReadPacket()
+		protected override byte[] ReadPacket()
 		{
 			int length = new SSH2DataReader(Read(4), 0).ReadInt32();
 			if(length < 5 || length > 0x40000)
@@ -216,32 +195,23 @@ namespace Tallelio.SSHCV1
 			return payload;
 		}
 
-		/// <summary>
-		/// Reads packets until one of the types comes; those that come before it are dispatched.
-		/// </summary>
-		byte[] Wait(params byte[] types)
+		protected override void Dispatch(byte[] p)
 		{
-			while(true)
+			SSH2DataReader r = new SSH2DataReader(p, 1);
+			switch(p[0])
 			{
-				byte[] p = ReadPacket();
-				if(Array.IndexOf(types, p[0]) >= 0)
-					return p;
-				SSH2DataReader r = new SSH2DataReader(p, 1);
-				switch(p[0])
-				{
-					case 1:
-						throw new SSHException(r.ReadText());
-					case 17:
-					case 18:
-						byte[] data = r.ReadString();
-						_receiver.OnData(data, 0, data.Length);
-						break;
-					case 20:
-						SendPacket(33, new SSH2DataWriter());
-						_receiver.OnChannelClosed();
-						Close();
-						break;
-				}
+				case 1:
+					throw new SSHException(r.ReadText());
+				case 17:
+				case 18:
+					byte[] data = r.ReadString();
+					_receiver.OnData(data, 0, data.Length);
+					break;
+				case 20:
+					SendPacket(33, new SSH2DataWriter());
+					_receiver.OnChannelClosed();
+					Close();
+					break;
 			}
 		}
 
@@ -263,24 +233,10 @@ namespace Tallelio.SSHCV1
 			if(Wait(14, 15)[0] == 15)
 				throw new SSHException("The server refused the pty");
 			SendPacket(12, new SSH2DataWriter());
-			Thread t = new Thread(new ThreadStart(Run));
-			t.IsBackground = true;
-			t.Start();
+			StartReading();
 			SSH1Channel ch = new SSH1Channel();
 			ch._conn = this;
 			return ch;
-		}
-
-		void Run()
-		{
-			try
-			{
-				Wait();
-			}
-			catch
-			{
-			}
-			Close();
 		}
 	}
 }

@@ -307,28 +307,14 @@ namespace Tallelio.SSHCV2
 					new DSAPublicKey(p, g, q, kr.ReadBigInteger()).Verify(s, SHA1.Create().ComputeHash(h));
 					return;
 				}
-				RSAParameters rp = new RSAParameters();
-				rp.Exponent = Unsigned(kr.ReadString());
-				rp.Modulus = Unsigned(kr.ReadString());
-				RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
-				rsa.ImportParameters(rp);
-				if(!rsa.VerifyData(h, "SHA1", s))
+				byte[] exponent = kr.ReadString();
+				if(!SSHUtil.RSAKey(exponent, kr.ReadString()).VerifyData(h, "SHA1", s))
 					throw new VerifyException("Failed to verify");
 			}
 			catch(VerifyException)
 			{
 				throw new SSHException("The host key signature failed to verify");
 			}
-		}
-
-		static byte[] Unsigned(byte[] b)
-		{
-			int i = 0;
-			while(i < b.Length - 1 && b[i] == 0)
-				i++;
-			byte[] r = new byte[b.Length - i];
-			Array.Copy(b, i, r, 0, r.Length);
-			return r;
 		}
 
 		byte[] DeriveKey(BigInteger k, byte[] h, char c, int length)
@@ -385,7 +371,7 @@ namespace Tallelio.SSHCV2
 			return mac.ComputeHash(w.ToByteArray());
 		}
 
-		byte[] ReadPacket()
+		protected override byte[] ReadPacket()
 		{
 			int bs = _dec == null ? 8 : 16;
 			byte[] first = Read(bs);
@@ -407,21 +393,7 @@ namespace Tallelio.SSHCV2
 			return payload;
 		}
 
-		/// <summary>
-		/// Reads packets until one of the types comes; those that come before it are dispatched.
-		/// </summary>
-		byte[] Wait(params byte[] types)
-		{
-			while(true)
-			{
-				byte[] p = ReadPacket();
-				if(Array.IndexOf(types, p[0]) >= 0)
-					return p;
-				Dispatch(p);
-			}
-		}
-
-		void Dispatch(byte[] p)
+		protected override void Dispatch(byte[] p)
 		{
 			SSH2DataReader r = new SSH2DataReader(p, 1);
 			switch(p[0])
@@ -511,22 +483,8 @@ namespace Tallelio.SSHCV2
 			if(Wait(99, 100)[0] == 100)
 				throw new SSHException("The server refused the shell");
 
-			Thread t = new Thread(new ThreadStart(Run));
-			t.IsBackground = true;
-			t.Start();
+			StartReading();
 			return _channel;
-		}
-
-		void Run()
-		{
-			try
-			{
-				Wait();
-			}
-			catch
-			{
-			}
-			Close();
 		}
 	}
 }
