@@ -74,37 +74,33 @@ namespace zaTelnet
 
 		public void LF()
 		{
-			if(iCursorY == iRegionBottom)
-				SetCurPos(iCursorX, iCursorY+1);
-			else if(iCursorY < iSizeY-1)
-			{
-				isDirtyLine[iCursorY++] = true;
-				isDirtyLine[iCursorY] = true;
-			}
+			SetCurPos(iCursorX, iCursorY+1);
 		}
 
 		/// <summary>
-		/// One row past the bottom of the region scrolls it up, one row above its top scrolls it down.
+		/// One row down from the bottom of the region scrolls it up, one row up from its top scrolls it
+		/// down; any other place is clamped to the grid.
 		/// </summary>
 		public void SetCurPos(int x, int y)
 		{
-			isDirtyLine[iCursorY] = true;
-			if(y == iRegionBottom+1)
+			if(iCursorY == iRegionBottom && y == iRegionBottom+1)
 			{
 				Scroll(iRegionTop, iRegionBottom);
 				y = iRegionBottom;
 			}
-			else if(y == iRegionTop-1)
+			else if(iCursorY == iRegionTop && y == iRegionTop-1)
 			{
 				Scroll(iRegionBottom, iRegionTop);
 				y = iRegionTop;
 			}
+			if(iCursorY >= 0 && iCursorY < iSizeY)
+				isDirtyLine[iCursorY] = true;
 			iCursorX = Math.Max(0, Math.Min(x, iSizeX-1));
 			iCursorY = Math.Max(0, Math.Min(y, iSizeY-1));
 			isDirtyLine[iCursorY] = true;
 		}
 
-		// Moves the rows from 'from' toward 'to' by one and blanks row 'to'.
+		// Moves the rows from 'from' toward 'to' by one and blanks row 'from'.
 		void Scroll(int to, int from)
 		{
 			int step = from > to ? 1 : -1;

@@ -422,7 +422,7 @@ namespace zaTelnet
 					else
 					{
 						if(this.prm.Count >= 1)
-							this.charPanel.iCursorY = this.prm.GetParam(0)-1;
+							this.charPanel.iCursorY = Math.Min(this.prm.GetParam(0), CharPanel.iSizeY)-1;
 						if(this.prm.Count >= 2)
 							this.charPanel.iCursorX = this.prm.GetParam(1)-1;
 					}
@@ -451,7 +451,7 @@ namespace zaTelnet
 					else
 					{
 						if(this.prm.Count >= 1)
-							this.charPanel.iCursorY = this.prm.GetParam(0)-1;
+							this.charPanel.iCursorY = Math.Min(this.prm.GetParam(0), CharPanel.iSizeY)-1;
 						if(this.prm.Count >= 2)
 							this.charPanel.iCursorX = this.prm.GetParam(1)-1;
 					}
@@ -666,8 +666,7 @@ namespace zaTelnet
 				case 0x44://'D'
 				{	// Linefeed
 					charPanel.isDirty = true;
-					charPanel.iCursorY++;
-					charPanel.SetCurPos(charPanel.iCursorX, charPanel.iCursorY);
+					charPanel.SetCurPos(charPanel.iCursorX, charPanel.iCursorY+1);
 					this.ts = TerminalState.REGULAR;
 				}break;
 				case 0x45:
@@ -677,8 +676,7 @@ namespace zaTelnet
 				case 0x4D://'M'
 				{	// ReverseLinefeed
 					charPanel.isDirty = true;
-					charPanel.iCursorY--;
-					charPanel.SetCurPos(charPanel.iCursorX, charPanel.iCursorY);
+					charPanel.SetCurPos(charPanel.iCursorX, charPanel.iCursorY-1);
 					this.ts = TerminalState.REGULAR;
 				}break;
 				case 0x48://'H'

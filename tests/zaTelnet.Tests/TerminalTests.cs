@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Drawing;
 using System.Text;
 using Xunit;
@@ -11,7 +12,9 @@ namespace zaTelnet.Tests
 
 		CharPanel Feed(string s)
 		{
-			foreach (char c in s) t.AddChar((byte)c);
+			ArrayList ar = new ArrayList();
+			foreach (char c in s) ar.Add((byte)c);
+			t.AddBuffer(ar);
 			return t.charPanel;
 		}
 
@@ -31,6 +34,9 @@ namespace zaTelnet.Tests
 			Assert.Equal("", Ui.Row(cp, 2));
 			Feed("\x1b[2J");
 			Assert.Equal("", Ui.Row(cp, 0));
+			int last = CharPanel.iSizeY - 1;
+			Feed("\x1b[" + (last + 1) + ";1Hend\x1b[" + (last + 2) + ";1H\r\nz");
+			Assert.Equal(new[] { "end", "z" }, new[] { Ui.Row(cp, last - 1), Ui.Row(cp, last) });
 		}
 
 		[Fact]
@@ -42,6 +48,11 @@ namespace zaTelnet.Tests
 			Assert.Equal(new[] { "0", "", "", "2", "4" }, new[] { Ui.Row(cp, 0), Ui.Row(cp, 1), Ui.Row(cp, 2), Ui.Row(cp, 3), Ui.Row(cp, 4) });
 			Feed("\x1b[4;1H\x1b" + "D");
 			Assert.Equal(new[] { "", "2", "" }, new[] { Ui.Row(cp, 1), Ui.Row(cp, 2), Ui.Row(cp, 3) });
+			Feed("\x1b[5;1Hyy\rz\x1b[1;1Hxx\rw\x1b[r");
+			Assert.Equal(new[] { "wx", "", "2", "", "zy" }, new[] { Ui.Row(cp, 0), Ui.Row(cp, 1), Ui.Row(cp, 2), Ui.Row(cp, 3), Ui.Row(cp, 4) });
+			int last = CharPanel.iSizeY - 1;
+			Feed("\x1b[H\x1bMtop\x1b[" + (last + 1) + ";1H\x1b" + "Dend");
+			Assert.Equal(new[] { "wx", "2", "end" }, new[] { Ui.Row(cp, 0), Ui.Row(cp, 2), Ui.Row(cp, last) });
 		}
 
 		[Fact]
