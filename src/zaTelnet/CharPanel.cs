@@ -34,6 +34,8 @@ namespace zaTelnet
 		public bool isG1;
 		Color clrFg;
 		Color clrBg;
+		// The row whose last column was just written, while its wrap waits; -1 when none waits.
+		int iWrapY = -1;
 
 		public CharPanel(Color fg, Color bg)
 		{
@@ -61,15 +63,17 @@ namespace zaTelnet
 			char c = (char)ch;
 			if(isG1 && c >= 'j' && c <= 'x')
 				c = sLineDraw[c - 'j'];
+			if(iWrapY == iCursorY && iCursorX == iSizeX-1)
+				SetCurPos(0, iCursorY+1);
 			Matrix[iCursorX, iCursorY].chr = c;
 			Matrix[iCursorX, iCursorY].clrFg = fg;
 			Matrix[iCursorX, iCursorY].clrBg = bg;
 			isDirtyLine[iCursorY] = true;
-			if(++iCursorX >= iSizeX)
-			{
-				iCursorX = 0;
-				LF();
-			}
+			// The last column keeps the cursor; the next character wraps, unless the cursor moved.
+			if(iCursorX < iSizeX-1)
+				iCursorX++;
+			else
+				iWrapY = iCursorY;
 		}
 
 		public void LF()
@@ -83,6 +87,7 @@ namespace zaTelnet
 		/// </summary>
 		public void SetCurPos(int x, int y)
 		{
+			iWrapY = -1;
 			if(iCursorY == iRegionBottom && y == iRegionBottom+1)
 			{
 				Scroll(iRegionTop, iRegionBottom);

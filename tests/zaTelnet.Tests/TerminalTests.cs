@@ -61,6 +61,10 @@ namespace zaTelnet.Tests
 			CharPanel cp = Feed("\x1b(0lqk\x1b(Bq\r\n" + new string('w', CharPanel.iSizeX + 1));
 			Assert.Equal("┌─┐q", Ui.Row(cp, 0));
 			Assert.Equal("w", Ui.Row(cp, 2));
+			int last = CharPanel.iSizeY - 1;
+			Feed("\x1b[2J\x1b[H" + new string('0', CharPanel.iSizeX) + "\r\nafter\x1b[" + (last + 1) + ";" + CharPanel.iSizeX + "Hx");
+			Assert.Equal(new[] { new string('0', CharPanel.iSizeX), "after" }, new[] { Ui.Row(cp, 0), Ui.Row(cp, 1) });
+			Assert.Equal('x', cp.Matrix[CharPanel.iSizeX - 1, last].chr);
 		}
 	}
 }
