@@ -75,6 +75,9 @@ namespace zaTelnet.Tests
 			string command = "echo zaword$((6*7))\r", expected = "zaword42";
 			if (protocol == 2)
 			{
+				// Output drawn on the reading thread while the font size rebuilds the grid ends the
+				// session: the size changes once the prompt is in.
+				Ui.Pump(() => Ui.Row(vt.TerminalControl.charPanel, vt.TerminalControl.charPanel.iCursorY).EndsWith("$"));
 				vt.TerminalControl.FontSize = 12;
 				command = "stty size\r";
 				expected = CharPanel.iSizeY + " " + CharPanel.iSizeX;
