@@ -71,7 +71,10 @@ namespace zaTelnet
 			isDirtyLine[iCursorY] = true;
 			// The last column keeps the cursor; the next character wraps, unless the cursor moved.
 			if(iCursorX < iSizeX-1)
+			{
 				iCursorX++;
+				iWrapY = -1;
+			}
 			else
 				iWrapY = iCursorY;
 		}

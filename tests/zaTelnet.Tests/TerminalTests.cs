@@ -62,8 +62,8 @@ namespace zaTelnet.Tests
 			Assert.Equal("┌─┐q", Ui.Row(cp, 0));
 			Assert.Equal("w", Ui.Row(cp, 2));
 			int last = CharPanel.iSizeY - 1;
-			Feed("\x1b[2J\x1b[H" + new string('0', CharPanel.iSizeX) + "\r\nafter\x1b[" + (last + 1) + ";" + CharPanel.iSizeX + "Hx");
-			Assert.Equal(new[] { new string('0', CharPanel.iSizeX), "after" }, new[] { Ui.Row(cp, 0), Ui.Row(cp, 1) });
+			Feed("\x1b[2J\x1b[H" + new string('0', CharPanel.iSizeX) + "\x1b[1;1Ha\x1b[1;" + CharPanel.iSizeX + "Hb\r\nafter\x1b[" + (last + 1) + ";" + CharPanel.iSizeX + "Hx");
+			Assert.Equal(new[] { "a" + new string('0', CharPanel.iSizeX - 2) + "b", "after" }, new[] { Ui.Row(cp, 0), Ui.Row(cp, 1) });
 			Assert.Equal('x', cp.Matrix[CharPanel.iSizeX - 1, last].chr);
 		}
 	}
