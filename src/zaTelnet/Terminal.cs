@@ -286,17 +286,21 @@ namespace zaTelnet
 			} else if (ch == 0x3B) {
 				this.prm.NextParam();
 			} else {
-				switch (ts) {
-					case TerminalState.CSI:
-						CommandCSI(ch);
-						break;
-					case TerminalState.MODE:
-						CommandMode(ch);
-						break;
+				try {
+					switch (ts) {
+						case TerminalState.CSI:
+							CommandCSI(ch);
+							break;
+						case TerminalState.MODE:
+							CommandMode(ch);
+							break;
+					}
+				} finally {
+					// Clearing must come after dispatch because the command reads the parameters,
+					// and it is done even when the command throws.
+					prm.Clear();
+					ts = TerminalState.REGULAR;
 				}
-				// Clearing must come after dispatch because the command reads the parameters.
-				prm.Clear();
-				ts = TerminalState.REGULAR;
 			}
 		}
 
@@ -422,9 +426,9 @@ namespace zaTelnet
 					else
 					{
 						if(this.prm.Count >= 1)
-							this.charPanel.iCursorY = Math.Min(this.prm.GetParam(0), CharPanel.iSizeY)-1;
+							this.charPanel.iCursorY = Math.Max(Math.Min(this.prm.GetParam(0), CharPanel.iSizeY), 1)-1;
 						if(this.prm.Count >= 2)
-							this.charPanel.iCursorX = this.prm.GetParam(1)-1;
+							this.charPanel.iCursorX = Math.Max(Math.Min(this.prm.GetParam(1), CharPanel.iSizeX), 1)-1;
 					}
 
 					this.charPanel.isDirtyLine[this.charPanel.iCursorY] = true;
@@ -451,9 +455,9 @@ namespace zaTelnet
 					else
 					{
 						if(this.prm.Count >= 1)
-							this.charPanel.iCursorY = Math.Min(this.prm.GetParam(0), CharPanel.iSizeY)-1;
+							this.charPanel.iCursorY = Math.Max(Math.Min(this.prm.GetParam(0), CharPanel.iSizeY), 1)-1;
 						if(this.prm.Count >= 2)
-							this.charPanel.iCursorX = this.prm.GetParam(1)-1;
+							this.charPanel.iCursorX = Math.Max(Math.Min(this.prm.GetParam(1), CharPanel.iSizeX), 1)-1;
 					}
 
 					this.charPanel.isDirtyLine[this.charPanel.iCursorY] = true;

@@ -37,6 +37,9 @@ namespace zaTelnet.Tests
 			int last = CharPanel.iSizeY - 1;
 			Feed("\x1b[" + (last + 1) + ";1Hend\x1b[" + (last + 2) + ";1H\r\nz");
 			Assert.Equal(new[] { "end", "z" }, new[] { Ui.Row(cp, last - 1), Ui.Row(cp, last) });
+			Feed("\x1b[0;0HA\x1b[3;999HB");
+			Assert.Equal('A', cp.Matrix[0, 0].chr);
+			Assert.Equal('B', cp.Matrix[CharPanel.iSizeX - 1, 2].chr);
 		}
 
 		[Fact]
