@@ -68,6 +68,7 @@ namespace zaTelnet
                 if (fontSize != value)
                 {
                     fontSize = value;
+                    fnt.Dispose();
                     fnt = new Font(System.Drawing.FontFamily.GenericMonospace, fontSize, FontStyle.Regular);
                     InitButtons();
                     CorrectLocation();
@@ -126,7 +127,7 @@ namespace zaTelnet
             {
                 if (isClear)
                 {
-                    g.DrawEllipse(new Pen(Color.White), kb.rect);
+                    g.DrawEllipse(Pens.White, kb.rect);
                     g.DrawString(kb.caption, fnt, tbrsh, kb.rect.X + 4, kb.rect.Y);
                 }
                 else
@@ -136,8 +137,11 @@ namespace zaTelnet
                 }
                 // Draws the frame at maxX,maxY, which is why Size is set one pixel larger than
                 // those values.
-                g.DrawRectangle(new Pen(Color.White), 0, 0, maxX, maxY);
+                g.DrawRectangle(Pens.White, 0, 0, maxX, maxY);
             }
+            g.Dispose();
+            tbrsh.Dispose();
+            brsh.Dispose();
         }
 
         /// <summary>
@@ -159,6 +163,7 @@ namespace zaTelnet
                 btnList.Clear();
                 Graphics g = this.CreateGraphics();
                 SizeF szf = g.MeasureString("M", fnt);
+                g.Dispose();
                 fntHeight = (Int32)szf.Height;
                 fntWidth = (Int32)szf.Width + 8;
                 // In small mode the first row is indented by one cell.
@@ -186,6 +191,7 @@ namespace zaTelnet
                 btnList.Clear();
                 Graphics g = this.CreateGraphics();
                 SizeF szf = g.MeasureString("M", fnt);
+                g.Dispose();
                 fntHeight = (Int32)szf.Height;
                 fntWidth = (Int32)szf.Width + 8;
                 AddRegKeys(ref x, y, "~!@#$%^&*()_+");
@@ -233,6 +239,7 @@ namespace zaTelnet
             btnList.Clear();
             Graphics gg = this.CreateGraphics();
             SizeF sz = gg.MeasureString("M", fnt);
+            gg.Dispose();
             fntHeight = (Int32)sz.Height;
             fntWidth = (Int32)sz.Width + 8;
             AddRegKeys(ref x, y, "`1234567890-=");
@@ -352,13 +359,14 @@ namespace zaTelnet
                 bmp.Width, bmp.Height,
                 GraphicsUnit.Pixel,
                 ima);
+            gi.Dispose();
 
             g.DrawImage(bmp, 0, 0);
         }
 
         public void Redraw()
         {
-            Draw(this.CreateGraphics());
+            using (Graphics g = this.CreateGraphics()) Draw(g);
         }
 
         /// <summary>
@@ -441,7 +449,7 @@ namespace zaTelnet
             Graphics g = this.CreateGraphics();
             if (isClear)
             {
-                g.DrawEllipse(new Pen(Color.Red), kb.rect);
+                g.DrawEllipse(Pens.Red, kb.rect);
                 g.DrawString(kb.caption, fnt, brshRed, kb.rect.X + 4, kb.rect.Y);
             }
             else
@@ -452,7 +460,7 @@ namespace zaTelnet
             Thread.Sleep(200);
             if (isClear)
             {
-                g.DrawEllipse(new Pen(Color.White), kb.rect);
+                g.DrawEllipse(Pens.White, kb.rect);
                 g.DrawString(kb.caption, fnt, brshWhite, kb.rect.X + 4, kb.rect.Y);
             }
             else
@@ -460,6 +468,7 @@ namespace zaTelnet
                 g.FillEllipse(brshWhite, kb.rect);
                 g.DrawString(kb.caption, fnt, brsh, kb.rect.X + 4, kb.rect.Y);
             }
+            g.Dispose();
         }
 
         /// <summary>

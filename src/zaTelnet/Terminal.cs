@@ -85,10 +85,11 @@ namespace zaTelnet
 					fontSize = value;
 					fnt = new Font(FontFamily.GenericMonospace, fontSize, FontStyle.Regular);
 
-					// This graphics object is only for measuring; gr is then repointed at bmp,
-					// where Redraw draws.
-					gr = this.CreateGraphics();
-					SizeF sf = gr.MeasureString("W", fnt);
+					// This graphics object is only for measuring and is released at once; gr is
+					// pointed at bmp, where Redraw draws.
+					Graphics g = this.CreateGraphics();
+					SizeF sf = g.MeasureString("W", fnt);
+					g.Dispose();
 					iFntX = (int)sf.Width;
 					iFntY = (int)sf.Height;
 					// CharPanel.iSizeX/iSizeY are static, so every Terminal shares one grid size.
@@ -155,8 +156,9 @@ namespace zaTelnet
 
 		protected override void OnResize(EventArgs e)
 		{
-			gr = this.CreateGraphics();
-			SizeF sf = gr.MeasureString("W", fnt);
+			Graphics g = this.CreateGraphics();
+			SizeF sf = g.MeasureString("W", fnt);
+			g.Dispose();
 			iFntX = (int)sf.Width;
 			iFntY = (int)sf.Height;
 			CharPanel.iSizeX = this.ClientSize.Width/iFntX;
@@ -803,7 +805,7 @@ namespace zaTelnet
 
 			// The finished bitmap is copied to the screen. Dirty flags are cleared only after
 			// every flagged row has been drawn.
-			this.CreateGraphics().DrawImage(bmp, this.OffsetX, this.OffsetY);
+			using(Graphics g = this.CreateGraphics()) g.DrawImage(bmp, this.OffsetX, this.OffsetY);
 
 			charPanel.ClearDirty();
 			// Runs OnDraw on the UI thread so the keyboard control redraws after the terminal
@@ -818,7 +820,7 @@ namespace zaTelnet
 		protected override void OnPaint(PaintEventArgs pe)
 		{
 			Graphics gr = pe.Graphics;
-			Brush blackBrush = new SolidBrush(Color.Black);
+			Brush blackBrush = brBlack;
 
 			gr.FillRectangle(blackBrush, 
 				0, 0, 
