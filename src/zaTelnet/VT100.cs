@@ -99,6 +99,7 @@ namespace zaTelnet
 					} 
 					catch 
 					{ 
+						socket.Close();
 						ShowErrorMessage("Unable to resolve HostName");
 						this.Hide();
 						return; 	
@@ -190,7 +191,7 @@ namespace zaTelnet
 			catch	
 			{	
 				try {ip = Dns.GetHostEntry(_sServerName).AddressList[0]; } catch 
-				{ ShowErrorMessage("Unable resolve Hostname !");return; 	}
+				{ sckt.Close(); ShowErrorMessage("Unable resolve Hostname !");return; 	}
 			}     
 			IPEndPoint ipe = new IPEndPoint(ip,_iPort);  
 			
@@ -216,15 +217,15 @@ namespace zaTelnet
 
 			try 
 			{
+				// Disconnect waits on connectDone until ShowErrorMessage sets it. The reset comes
+				// before the first send and the receive, so an error they raise at once stays set.
+				connectDone.Reset(); 
 				// Do negoatiation:
 				SpecialSocketSend(new byte[3]{255,251,31}); // WILL NAWS
 
 				
 				sckt.BeginReceive( ro.buffer, 0, ReadStateObject.BUFFER_SIZE,
 					SocketFlags.None, new AsyncCallback(OnReceive), ro); //do async read;
-				// Disconnect waits on connectDone until ShowErrorMessage sets it. The reset comes
-				// only after the receive is armed.
-				connectDone.Reset(); 
 			} 
 			catch
 			{
@@ -498,8 +499,9 @@ namespace zaTelnet
 				case TelnetCommands.SE:
 					ProcessSE();
 					break;
-				// IAC IAC returns to MAIN without adding a byte to arBuff.
+				// IAC IAC is one data byte 255: it goes to arBuff and the parser returns to MAIN.
 				case TelnetCommands.IAC:
+					arBuff.Add((byte)255);
 					mpState=MainParserState.MAIN;
 					return;
 				default:
