@@ -213,8 +213,8 @@ namespace Ping
                 MessageBox.Show("Host name is empty !");
                 return;
             }
-            sHost = tbIP.Text;
             if (isRunning) return;
+            sHost = tbIP.Text;
             listBox1.Items.Clear();
             StartPing = new ThreadStart(OnStart);
             tr = new Thread(StartPing);
