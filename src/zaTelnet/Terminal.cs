@@ -83,6 +83,7 @@ namespace zaTelnet
 				if(fontSize != value)
 				{
 					fontSize = value;
+					fnt.Dispose();
 					fnt = new Font(FontFamily.GenericMonospace, fontSize, FontStyle.Regular);
 
 					// This graphics object is only for measuring and is released at once; gr is
