@@ -229,15 +229,19 @@ namespace Ping
         }
 
         /// <summary>
-        /// Asks the worker to stop and gives it a second to finish before the form closes, because
-        /// the worker's Invoke calls need the form.
+        /// Asks the worker to stop and waits until it has finished before the form closes, pumping
+        /// messages meanwhile, because the worker's Invoke calls need the form.
         /// </summary>
         private void menuItem3_Click(object sender, System.EventArgs e)
         {
             if (isRunning)
             {
                 isCont = false;
-                Thread.Sleep(1000);
+                while (isRunning)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(10);
+                }
             }
             this.DialogResult = DialogResult.OK;
         }

@@ -38,6 +38,9 @@ namespace zaTelnet.Tests
 			Assert.Equal("Sent 0, Rcvd 0, Loss 0", l[6]);
 			l = Run("localhost", true);
 			Assert.Contains("Canceled by user", l);
+			Ui.Call(pf, "menuItem1_Click", null, EventArgs.Empty);
+			Ui.Call(pf, "menuItem3_Click", null, EventArgs.Empty);
+			Assert.False((bool)Ui.Field(pf, "isRunning"));
 		}
 
 		public void Dispose()
