@@ -129,24 +129,24 @@ namespace Ping
             OpenNETCF.Net.NetworkInformation.Ping p = new OpenNETCF.Net.NetworkInformation.Ping();
             for (int i = 0; i < 6 && isCont; i++)
             {
-                PingReply I;
+                PingReply reply;
                 try
                 {
                     sent++;
                     // Each ping waits up to 2000 ms, and there is a 300 ms gap between pings, so a
                     // full run of six takes at most about 14 seconds.
-                    I = p.Send(sHost, 2000);
-                    if (I.Status != IPStatus.Success)
+                    reply = p.Send(sHost, 2000);
+                    if (reply.Status != IPStatus.Success)
                     {
-                        ToListBox(I.Address.ToString() + "  " + I.Status.ToString());
+                        ToListBox(reply.Address.ToString() + "  " + reply.Status.ToString());
                     }
                     else
                     {
                         rcvd++;
-                        max = (max > I.RoundTripTime) ? max : I.RoundTripTime;
-                        min = (min < I.RoundTripTime) ? min : I.RoundTripTime;
-                        avg += I.RoundTripTime;
-                        ToListBox(I.Address.ToString() + "  " + I.RoundTripTime.ToString() + " ms");
+                        max = (max > reply.RoundTripTime) ? max : reply.RoundTripTime;
+                        min = (min < reply.RoundTripTime) ? min : reply.RoundTripTime;
+                        avg += reply.RoundTripTime;
+                        ToListBox(reply.Address.ToString() + "  " + reply.RoundTripTime.ToString() + " ms");
                     }
                     Thread.Sleep(300);
                 }
