@@ -433,9 +433,9 @@ namespace zaTelnet
                 if (Char.IsLetter(c) || c == '[' || c == ']' || c == '@' || c == '\\' || c == '^' || c == '_')
                 {
                     byte b = Encoding.ASCII.GetBytes(s.ToUpper())[0];
-                    b -= (byte)64;
+                    b -= 64;
                     VT100 vt = ((VT100)((Terminal)Parent).Parent);
-                    vt.SocketSend(new byte[] { (byte)b });
+                    vt.SocketSend(new byte[] { b });
                 }
             }
         }

@@ -230,7 +230,7 @@ namespace zaTelnet
 						// Tab goes to the next multiple of 8, clamped to the last column. Example:
 						// column 13 goes to 16; with 40 columns, column 39 computes 40 and stays
 						// 39.
-						int x = ((int)(charPanel.iCursorX / 8) + 1) * 8;
+						int x = (charPanel.iCursorX / 8 + 1) * 8;
 						if(x >= CharPanel.iSizeX) x = CharPanel.iSizeX-1;
 						charPanel.iCursorX = x;
 						charPanel.isDirtyLine[charPanel.iCursorY] = true;
@@ -285,7 +285,7 @@ namespace zaTelnet
 		private void ProcessMode(byte ch)
 		{
 			if (ch >= 0x30 && ch <= 0x39) {
-				this.prm.CurrentParam = this.prm.CurrentParam*10 + (int)(ch-0x30);
+				this.prm.CurrentParam = this.prm.CurrentParam*10 + (ch-0x30);
 			} else if (ch == 0x3B) {
 				this.prm.NextParam();
 			} else {
