@@ -121,18 +121,16 @@ namespace zaTelnet
         {
             Graphics g = Graphics.FromImage(bmpShadow);
             g.Clear(Color.LightGray);
-            Brush tbrsh = new SolidBrush(Color.White);
-            Brush brsh = new SolidBrush(Color.Black);
             foreach (KeyBtn kb in btnList)
             {
                 if (isClear)
                 {
                     g.DrawEllipse(Pens.White, kb.rect);
-                    g.DrawString(kb.caption, fnt, tbrsh, kb.rect.X + 4, kb.rect.Y);
+                    g.DrawString(kb.caption, fnt, brshWhite, kb.rect.X + 4, kb.rect.Y);
                 }
                 else
                 {
-                    g.FillEllipse(tbrsh, kb.rect);
+                    g.FillEllipse(brshWhite, kb.rect);
                     g.DrawString(kb.caption, fnt, brsh, kb.rect.X + 4, kb.rect.Y);
                 }
                 // Draws the frame at maxX,maxY, which is why Size is set one pixel larger than
@@ -140,8 +138,6 @@ namespace zaTelnet
                 g.DrawRectangle(Pens.White, 0, 0, maxX, maxY);
             }
             g.Dispose();
-            tbrsh.Dispose();
-            brsh.Dispose();
         }
 
         /// <summary>
@@ -301,12 +297,10 @@ namespace zaTelnet
 
         private void AddRegKeys(ref Int32 x, Int32 y, String keysName)
         {
-            Int32 z = x;
             foreach (char c in keysName)
             {
-                AddRegularKey(ref z, y, c.ToString());
+                AddRegularKey(ref x, y, c.ToString());
             }
-            x = z;
         }
 
         private void AddRegularKey(ref Int32 x, Int32 y, String val)

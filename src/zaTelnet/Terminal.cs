@@ -821,19 +821,18 @@ namespace zaTelnet
 		protected override void OnPaint(PaintEventArgs pe)
 		{
 			Graphics gr = pe.Graphics;
-			Brush blackBrush = brBlack;
 
-			gr.FillRectangle(blackBrush, 
+			gr.FillRectangle(brBlack, 
 				0, 0, 
 				this.Size.Width, this.OffsetY);
-			gr.FillRectangle(blackBrush, 
+			gr.FillRectangle(brBlack, 
 				0, this.OffsetY + bmp.Height,
 				this.Size.Width, this.Size.Height - (bmp.Height + this.OffsetY));
 
-			gr.FillRectangle(blackBrush, 
+			gr.FillRectangle(brBlack, 
 				0, 0,
 				this.OffsetX, this.Size.Height);
-			gr.FillRectangle(blackBrush, 
+			gr.FillRectangle(brBlack, 
 				this.OffsetX + bmp.Width, 0, 
 				this.Size.Width - (this.OffsetX + bmp.Width), this.Size.Height);
 
