@@ -178,8 +178,6 @@ namespace zaTelnet
 				// Use the channel OpenShell returned.
 				reader._pf=ch; // refresh channel. It may be another than opened at first time
 
-
-				Tallelio.SSHC.SSHConnectionInfo info=_conn.ConnectionInfo;
 				return;
 			}	// SSH
 			//------------ TELNET ----------------------
@@ -258,9 +256,7 @@ namespace zaTelnet
 							msg[0]=10;
 							break;
 						case 2: //13 to 13+10
-							byte[] b=new byte[2]{13,10};
-							
-							msg=b;
+							msg=new byte[2]{13,10};
 							break;
 					}
 				}
@@ -698,8 +694,7 @@ namespace zaTelnet
 				msg[6]=Convert.ToByte(y);// char size
 				SpecialSocketSend(msg);
 			
-				byte[] b=new byte[1];
-				SpecialSocketSend (b);
+				SpecialSocketSend(new byte[1]);
 			}
 		}
 		//------------------------

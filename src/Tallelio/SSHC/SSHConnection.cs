@@ -38,14 +38,6 @@ namespace Tallelio.SSHC
 		public int TerminalHeight = 25;
 	}
 
-	/// <summary>
-	/// What the connection knows of the server.
-	/// </summary>
-	public class SSHConnectionInfo
-	{
-		public string ServerVersionString;
-	}
-
 	public interface ISSHConnectionEventReceiver
 	{
 		void OnConnectionClosed();
@@ -76,7 +68,6 @@ namespace Tallelio.SSHC
 		protected Socket _socket;
 		protected NetworkStream _stream;
 		protected ISSHConnectionEventReceiver _eventReceiver;
-		protected SSHConnectionInfo _info = new SSHConnectionInfo();
 		protected bool _closed;
 
 		/// <summary>
@@ -119,7 +110,6 @@ namespace Tallelio.SSHC
 				}
 				line = sb.ToString();
 			} while(!line.StartsWith("SSH-"));
-			_info.ServerVersionString = line;
 			byte[] v = Encoding.ASCII.GetBytes(version + "\r\n");
 			_stream.Write(v, 0, v.Length);
 			return line;
@@ -175,14 +165,6 @@ namespace Tallelio.SSHC
 		}
 
 		public abstract SSHChannel OpenShell(ISSHChannelEventReceiver receiver);
-
-		public SSHConnectionInfo ConnectionInfo
-		{
-			get
-			{
-				return _info;
-			}
-		}
 
 		public bool IsClosed
 		{
